@@ -189,12 +189,9 @@ namespace FenveVex
                 g.DrawLine(pen,cx+10,y+28,cx+14-feetSpread,y+28);g.DrawLine(pen,cx+20,y+28,cx+24+feetSpread,y+28);
                 if(jumpTime>=0&&p<.18){g.DrawLine(pen,37,ground-1,41,ground-4);g.DrawLine(pen,33,ground-7,37,ground-7);}
             }
-            {
-                Font font=captionFont;
-                TextRenderer.DrawText(g,playing?"本次 "+(int)runDistance+" m":"点击 / 空格开始",font,new Point(0,2),Color.FromArgb(100,100,100),Color.White);
-                TextRenderer.DrawText(g,"最远 "+Math.Max(bestDistance,(int)runDistance)+" m",font,new Rectangle(Width-115,1,115,18),Color.FromArgb(100,100,100),TextFormatFlags.Right);
-                if(gameOver)TextRenderer.DrawText(g,"点击/空格重开 · "+Math.Max(0,(int)Math.Ceiling(3-(clock.Elapsed.TotalSeconds-failedAt)))+" 秒后演示",font,new Rectangle(118,40,Width-120,24),Color.Black,Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
-            }
+            TextRenderer.DrawText(g,playing?"本次 "+(int)runDistance+" m":"点击 / 空格开始",captionFont,new Point(0,2),Color.FromArgb(100,100,100),Color.White);
+            TextRenderer.DrawText(g,"最远 "+Math.Max(bestDistance,(int)runDistance)+" m",captionFont,new Rectangle(Width-115,1,115,18),Color.FromArgb(100,100,100),TextFormatFlags.Right);
+            if(gameOver)TextRenderer.DrawText(g,"点击/空格重开 · "+Math.Max(0,(int)Math.Ceiling(3-(clock.Elapsed.TotalSeconds-failedAt)))+" 秒后演示",captionFont,new Rectangle(118,40,Width-120,24),Color.Black,Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
         }
         private static void DrawObstacle(Graphics g,Pen pen,int x,int ground,int height,int kind)
         {
