@@ -167,12 +167,12 @@ namespace FenveVex
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);Graphics g=e.Graphics;g.SmoothingMode=SmoothingMode.None;
-            int ground=Height-14,x=(int)obstacleX;
+            int ground=Height-14;
             using(Pen pen=new Pen(Color.FromArgb(28,28,28),2))
             {
                 g.DrawLine(pen,0,ground,Width,ground);
                 foreach(Point f in flecks){int px=(int)((f.X-offset*.72)%Width);if(px<0)px+=Width;g.FillRectangle(Brushes.Black,px,ground+f.Y,2+f.X%6,1);}
-                DrawObstacle(g,pen,x,ground,obstacleHeight,obstacleKind);
+                DrawObstacle(g,pen,(int)obstacleX,ground,obstacleHeight,obstacleKind);
                 DrawObstacle(g,pen,(int)nextObstacleX,ground,nextObstacleHeight,nextObstacleKind);
                 double p=jumpTime<0?0:jumpTime/jumpLength;
                 int height=jumpTime<0?0:(int)(4*jumpHeight*p*(1-p));
